@@ -62,25 +62,25 @@ namespace BitmapAnalyzer
             int fsize = 54 + linebyte * h;
             if (bitCount == 1) //m:: 1 bit
             {
-                fsize = 62 + linebyte * h;
+                fsize = 62 + linebyte * System.Math.Abs(h);
                 bmpData = new byte[fsize];
                 WriteBinary4(ref bmpData, 10, 62);
             }
             else if (bitCount == 4) //m:: 4 bit
             {
-                fsize = 118 + linebyte * h;
+                fsize = 118 + linebyte * System.Math.Abs(h);
                 bmpData = new byte[fsize];
                 WriteBinary4(ref bmpData, 10, 118);
             }
             else if (bitCount == 8) //m:: 8 bit
             {
-                fsize = 1078 + linebyte * h;
+                fsize = 1078 + linebyte * System.Math.Abs(h);
                 bmpData = new byte[fsize];
                 WriteBinary4(ref bmpData, 10, 1078);
             }
             else if (bitCount == 24 || bitCount == 32)
             {
-                fsize = 54 + linebyte * h;
+                fsize = 54 + linebyte * System.Math.Abs(h);
                 bmpData = new byte[fsize];
                 WriteBinary4(ref bmpData, 10, 54);
             }
@@ -100,7 +100,7 @@ namespace BitmapAnalyzer
             WriteBinary2(ref bmpData, 26, 1);
             WriteBinary2(ref bmpData, 28, bitCount);
             WriteBinary4(ref bmpData, 30, 0);
-            WriteBinary4(ref bmpData, 34, linebyte * h);
+            WriteBinary4(ref bmpData, 34, linebyte * System.Math.Abs(h));
             WriteBinary4(ref bmpData, 38, 0);
             WriteBinary4(ref bmpData, 42, 0);
             WriteBinary4(ref bmpData, 46, 0);

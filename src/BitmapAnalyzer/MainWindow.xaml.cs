@@ -146,7 +146,7 @@ namespace BitmapAnalyzer
                     SetBmpImg();
                     int ratio = GetRatio();
                     img.Width = bmpObj.biWidth * ratio;
-                    img.Height = bmpObj.biHeight * ratio;
+                    img.Height = Math.Abs(bmpObj.biHeight) * ratio;
                     Canvas.SetTop(img, -scrollV.Value);
                     Canvas.SetLeft(img, -scrollH.Value);
                     break;
@@ -255,7 +255,7 @@ namespace BitmapAnalyzer
             // ImageのSourceにbitS
             img = new Image();
             img.Width = bmpObj.biWidth;
-            img.Height = bmpObj.biHeight;
+            img.Height = Math.Abs(bmpObj.biHeight);
             img.Source = bmpImg;
             img.SnapsToDevicePixels = true;
             RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.NearestNeighbor);
@@ -350,7 +350,7 @@ namespace BitmapAnalyzer
         {
             int ratio = GetRatio();
             img.Width = bmpObj.biWidth * ratio;
-            img.Height = bmpObj.biHeight * ratio;
+            img.Height = Math.Abs(bmpObj.biHeight) * ratio;
             SetScrollBar();
         }
 

@@ -209,5 +209,22 @@ namespace BitmapAnalyzer.Tests
             Assert.Equal(bmp.biClrUsed, saved.biClrUsed);
             AssertPixels(TrueColorRows, saved);
         }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(4)]
+        [InlineData(8)]
+        [InlineData(24)]
+        [InlineData(32)]
+        public void ConvertOfATopDownBitmapKeepsEveryRow(int bits)
+        {
+            byte[][][] rows = { new[] { Red, Blue, Blue }, new[] { Blue, Blue, Red } };
+            Bitmap bmp = ConvertAsSaveNewBmp(new Bitmap(TrueColorFile(-2, rows)), bits);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
+            File.WriteAllBytes(path, bmp.bmpData);
+
+            AssertPixels(rows, bmp);
+            AssertPixels(rows, new Bitmap(path));
+        }
     }
 }
