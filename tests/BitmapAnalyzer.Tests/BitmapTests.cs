@@ -42,8 +42,13 @@ namespace BitmapAnalyzer.Tests
                 Array.Resize(ref row, line);
                 bw.Write(row);
             }
+            return SaveToTemp(stream.ToArray());
+        }
+
+        static string SaveToTemp(byte[] data)
+        {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
-            File.WriteAllBytes(path, stream.ToArray());
+            File.WriteAllBytes(path, data);
             return path;
         }
 
@@ -199,9 +204,7 @@ namespace BitmapAnalyzer.Tests
         public void SaveWritesAFileThatOpensTheSame()
         {
             Bitmap bmp = ConvertAsSaveNewBmp(new Bitmap(TrueColorFile(2, TrueColorRows)), 4);
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
-            File.WriteAllBytes(path, bmp.bmpData);
-            Bitmap saved = new Bitmap(path);
+            Bitmap saved = new Bitmap(SaveToTemp(bmp.bmpData));
 
             Assert.Equal(bmp.bfSize, saved.bfSize);
             Assert.Equal(bmp.bfOffBits, saved.bfOffBits);
@@ -220,11 +223,9 @@ namespace BitmapAnalyzer.Tests
         {
             byte[][][] rows = { new[] { Red, Blue, Blue }, new[] { Blue, Blue, Red } };
             Bitmap bmp = ConvertAsSaveNewBmp(new Bitmap(TrueColorFile(-2, rows)), bits);
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
-            File.WriteAllBytes(path, bmp.bmpData);
 
             AssertPixels(rows, bmp);
-            AssertPixels(rows, new Bitmap(path));
+            AssertPixels(rows, new Bitmap(SaveToTemp(bmp.bmpData)));
         }
     }
 }
