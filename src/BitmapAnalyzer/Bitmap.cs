@@ -189,7 +189,7 @@ namespace BitmapAnalyzer
             {
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x / 8;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x / 8;
                 }
                 else
                 {
@@ -203,7 +203,7 @@ namespace BitmapAnalyzer
             {
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x / 2;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x / 2;
                 }
                 else
                 {
@@ -224,7 +224,7 @@ namespace BitmapAnalyzer
             {
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x;
                 }
                 else
                 {
@@ -292,9 +292,9 @@ namespace BitmapAnalyzer
                     biClrImportant += 1;                     
                     WriteBinary4(ref bmpData, 46, biClrUsed);
                     WriteBinary4(ref bmpData, 50, biClrImportant);
-                    bmpData[54 + idx * 4] = b;
-                    bmpData[54 + idx * 4 + 1] = g;
-                    bmpData[54 + idx * 4 + 2] = r;
+                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4] = b;
+                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4 + 1] = g;
+                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4 + 2] = r;
                 }
                 else
                 {
@@ -314,7 +314,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x / 8;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x / 8;
                 }
                 else
                 {
@@ -368,7 +368,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x / 2;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x / 2;
                 }
                 else
                 {
@@ -392,7 +392,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + x;
                 }
                 else
                 {
@@ -406,7 +406,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + 3 * x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + 3 * x;
                 }
                 else
                 {
@@ -422,7 +422,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + 4 * x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + 4 * x;
                 }
                 else
                 {
@@ -453,7 +453,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + 3 * x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + 3 * x;
                 }
                 else
                 {
@@ -469,7 +469,7 @@ namespace BitmapAnalyzer
                 int adr;
                 if (biHeight > 0)
                 {
-                    adr = bfSize - linebyte * (y+1) + 4 * x;
+                    adr = bfOffBits + linebyte * (biHeight - 1 - y) + 4 * x;
                 }
                 else
                 {
@@ -519,7 +519,7 @@ namespace BitmapAnalyzer
         //--------------------------------------------
         private void ReadBmpFile(string bmpFilePath)
         {
-            using (Stream bmpStrem = File.Open(bmpFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (Stream bmpStrem = File.Open(bmpFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (BinaryReader binRead = new BinaryReader(bmpStrem))
                 {

@@ -83,6 +83,18 @@ namespace BitmapAnalyzer
 
         private void OpenBmpFile(string bmpPath)
         {
+            Bitmap newBmpObj;
+            try
+            {
+                newBmpObj = new Bitmap(bmpPath);
+                new BmpBitmapDecoder(new MemoryStream(newBmpObj.bmpData), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "BitmapAnalyzer");
+                return;
+            }
+
             // Enableにする
             mi_convert.IsEnabled = true;
             mi_save.IsEnabled = true;
@@ -93,7 +105,7 @@ namespace BitmapAnalyzer
             // タイトルにファイル名を設定
             this.win.Title = "BitmapAnalyzer (" + bmpPath + ")";
             // BitmapObjを生成
-            bmpObj = new Bitmap(bmpPath);
+            bmpObj = newBmpObj;
             if (bmpObj.biBitCount <= 8)
             {
                 DrawPltWin(true);

@@ -141,15 +141,23 @@ namespace BitmapAnalyzer.Tests
         [Fact]
         public void PixelUnderTheMouseReadsRowZeroAsTheTopRow()
         {
-            Bitmap bmp = new Bitmap(OneBitFile());
+            // the same file with 2 bytes after its rows, counted in bfSize
+            byte[] padded = File.ReadAllBytes(OneBitFile());
+            Array.Resize(ref padded, padded.Length + 2);
+            padded[2] += 2;
 
-            Assert.Equal(1, bmp.GetPltIdx(0, 0));
-            Assert.Equal(0, bmp.GetPltIdx(1, 0));
-            Assert.Equal(0, bmp.GetPltIdx(0, 1));
-            Assert.Equal(1, bmp.GetPltIdx(2, 1));
-            Assert.Equal(Red, Col(bmp, 0, 0));
-            Assert.Equal(Blue, Col(bmp, 1, 0));
-            Assert.Equal(Red, Col(bmp, 2, 1));
+            foreach (string path in new[] { OneBitFile(), SaveToTemp(padded) })
+            {
+                Bitmap bmp = new Bitmap(path);
+
+                Assert.Equal(1, bmp.GetPltIdx(0, 0));
+                Assert.Equal(0, bmp.GetPltIdx(1, 0));
+                Assert.Equal(0, bmp.GetPltIdx(0, 1));
+                Assert.Equal(1, bmp.GetPltIdx(2, 1));
+                Assert.Equal(Red, Col(bmp, 0, 0));
+                Assert.Equal(Blue, Col(bmp, 1, 0));
+                Assert.Equal(Red, Col(bmp, 2, 1));
+            }
         }
 
         [Fact]
@@ -198,6 +206,23 @@ namespace BitmapAnalyzer.Tests
             Assert.Equal(Blue, Col(bmp, 1, 0));
             Assert.Equal(0, bmp.GetPltIdx(2, 0));
             Assert.Equal(Red, Col(bmp, 2, 0));
+        }
+
+        [Fact]
+        public void SetColOnAFileWithALargerHeaderWritesItsPalette()
+        {
+            // an 8 bit 1 x 1 file turned from a 40 byte into a 108 byte (V4) info header
+            byte[] data = File.ReadAllBytes(WriteBmp(1, 1, 8, new byte[] { 90, 90, 90, 0 }, new byte[] { 0 }));
+            byte[] v4 = new byte[data.Length + 68];
+            Array.Copy(data, v4, 54);
+            Array.Copy(data, 54, v4, 122, data.Length - 54);
+            v4[2] += 68;
+            v4[10] += 68;
+            v4[14] = 108;
+            Bitmap bmp = new Bitmap(SaveToTemp(v4));
+
+            bmp.SetCol(0, 0, 200, 0, 0);
+            Assert.Equal(Red, Col(bmp, 0, 0));
         }
 
         [Fact]
