@@ -292,9 +292,7 @@ namespace BitmapAnalyzer
                     biClrImportant += 1;                     
                     WriteBinary4(ref bmpData, 46, biClrUsed);
                     WriteBinary4(ref bmpData, 50, biClrImportant);
-                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4] = b;
-                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4 + 1] = g;
-                    bmpData[FILE_HEADER_SIZE + biSize + idx * 4 + 2] = r;
+                    SetPltCol(idx, r, g, b);
                 }
                 else
                 {
