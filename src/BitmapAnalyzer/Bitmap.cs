@@ -501,13 +501,13 @@ namespace BitmapAnalyzer
 
         private int ReadBinary2(byte[] data, int idx)
         {
-            return (int)(data[idx] + (data[idx + 1] << 8));
+            return data[idx] + (data[idx + 1] << 8);
         }
 
         private int ReadBinary4(byte[] data, int idx)
         {
-            return (int)(data[idx] + (data[idx + 1] << 8) +
-                (data[idx + 2] << 16) + (data[idx + 3] << 24));
+            return data[idx] + (data[idx + 1] << 8) +
+                (data[idx + 2] << 16) + (data[idx + 3] << 24);
         }
 
         //----------------------------------------------
