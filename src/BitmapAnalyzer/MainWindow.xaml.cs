@@ -368,32 +368,32 @@ namespace BitmapAnalyzer
 
         private void scrollV_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            double na = scrollV.SmallChange;
-            double value = na / 2.0;
+            double step = scrollV.SmallChange;
+            double value = step / 2.0;
             while (true)
             {
                 if (scrollV.Value < value)
                 {
-                    scrollV.Value = (int)(value / na) * na;
+                    scrollV.Value = (int)(value / step) * step;
                     break;
                 }
-                value += na;
+                value += step;
             }
             Canvas.SetTop(img, -scrollV.Value);
         }
 
         private void scrollH_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            double na = scrollH.SmallChange;
-            double value = na / 2.0;
+            double step = scrollH.SmallChange;
+            double value = step / 2.0;
             while (true)
             {
                 if (scrollH.Value < value)
                 {
-                    scrollH.Value = (int)(value / na) * na;
+                    scrollH.Value = (int)(value / step) * step;
                     break;
                 }
-                value += na;
+                value += step;
             }
             Canvas.SetLeft(img, -scrollH.Value);
         }
